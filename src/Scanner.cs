@@ -49,7 +49,12 @@ namespace CymeDex.Yaml
 
         public void SetSource(ScriptSource scriptSource)
         {
-            SourceUnit = HostingHelpers.GetSourceUnit(scriptSource);
+            SetSource(HostingHelpers.GetSourceUnit(scriptSource));
+        }
+
+        internal void SetSource(SourceUnit sourceUnit)
+        {
+            SourceUnit = sourceUnit;
             BeginScan();
             // Reset leaves _eof true, which would stop ReadMore from ever reading, so it is
             // cleared after BeginScan has opened and primed the reader.

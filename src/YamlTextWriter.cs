@@ -37,20 +37,15 @@ namespace CymeDex.Yaml {
 		internal TextWriter _writer;
 		private Dictionary<Type, string> _predefinedTags;
 
-		private ISurrogateSelector _surrigateSelector = new CymeDex.Yaml.Serialization.YamlSurrogateSelector();
-		public ISurrogateSelector SurrogateSelector {
-			get { return _surrigateSelector; }
-		}
 		public StreamingContext Context {
 			get { return _streamingContext; }
 		}
 		private int _anchorNumber = 0;
-		public bool AnchorStrings = false;
 		public bool ExplicitTyping = false;
 		public bool EmitPause = true;
 
 		public YamlTextWriter(TextWriter writer) : this(writer, System.Runtime.Serialization.StreamingContextStates.All) { }
-		public YamlTextWriter(TextWriter writer, System.Runtime.Serialization.StreamingContextStates contextStates) {
+		public YamlTextWriter(TextWriter writer, System.Runtime.Serialization.StreamingContextStates contextStates) : base(contextStates) {
 			Utility.ValidateArgumentNotNull(writer, "writer");
 
 			Settings = new YamlWriterSettings();
