@@ -813,7 +813,7 @@ namespace CymeDex.Yaml {
             if (ScanIndent()) return true;
             // After an Outdent, leading separation is not consumed here, so the column checks see
             // the raw position.
-            if (_lastToken != Token.Outdent) ScanSeperation();
+            if (_lastToken != Token.Outdent && ScanSeperation()) return true;
 
             switch (Peek()) {
                 // A space still present means the line is indented more than this mapping allows.
@@ -1193,9 +1193,9 @@ namespace CymeDex.Yaml {
                         return;
                     case '\\':
                         Read();
-                        // Only an escaped quote needs consuming here. Any other escaped character
-                        // is scanned on the next pass.
-                        if (Peek() == '"') Read();
+                        // The escaped character is consumed too, so an escaped quote or backslash
+                        // neither closes the scalar nor starts another escape.
+                        Read();
                         break;
                     default:
                         return;

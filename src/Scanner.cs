@@ -342,7 +342,7 @@ namespace CymeDex.Yaml
 
         public string Path
         {
-            get { return _path; }
+            get { return _sourceUnit != null && _sourceUnit.Path != null ? _sourceUnit.Path : _path; }
         }
 
         /// <summary>
@@ -563,7 +563,7 @@ namespace CymeDex.Yaml
         protected void Backup(int count)
         {
             // Refuses to move before the start of the current line.
-            if (_position - count < _lineStart.Index)
+            if (Offset - count < _lineStart.Index)
                 throw new ArgumentOutOfRangeException("count", count, "can't backup over a line break");
 
             _position -= count;
@@ -761,9 +761,9 @@ namespace CymeDex.Yaml
         #region Private types
 
         /// <summary>
-        /// Saves only _position. Line start, token locations and the buffer's stream offset are not
-        /// restored, so a rollback is only meaningful within the same line and while the buffer has
-        /// not shifted.
+        /// Saves only the stream offset of the cursor, so a rollback still lands on the same
+        /// character after ReadMore has slid the buffer. Line start and token locations are not
+        /// restored, so a rollback is only meaningful within the same line.
         /// </summary>
         protected sealed class PositionTransaction : IDisposable
         {
@@ -773,7 +773,7 @@ namespace CymeDex.Yaml
             public PositionTransaction(Scanner scanner)
             {
                 _scanner = scanner;
-                _position = scanner._position;
+                _position = scanner.Offset;
             }
 
             /// <summary>
@@ -782,13 +782,13 @@ namespace CymeDex.Yaml
             /// </summary>
             public bool Commit()
             {
-                _position = _scanner._position;
+                _position = _scanner.Offset;
                 return true;
             }
 
             public void Dispose()
             {
-                _scanner._position = _position;
+                _scanner._position = _position - _scanner._bufferPositionInStream;
             }
         }
 

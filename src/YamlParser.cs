@@ -190,7 +190,7 @@ namespace CymeDex.Yaml {
             } else if (!IsValidTagUri(prefix)) {
                 AddError("YA307");
             } else {
-                // The duplicate is reported, but Add below then throws for the repeated key.
+                // The duplicate is reported; the later prefix replaces the earlier one.
                 if (_tagHeaderMap.ContainsKey(handle)) AddError("YA305");
                 Uri uri;
                 // A prefix starting with '!' names a local tag, which cannot be an absolute URI.
@@ -198,7 +198,7 @@ namespace CymeDex.Yaml {
                 if (!Uri.TryCreate(prefix, uriKind, out uri)) {
                     AddError("YA307");
                 } else {
-                    _tagHeaderMap.Add(handle, uri);
+                    _tagHeaderMap[handle] = uri;
                 }
             }
         }
@@ -206,9 +206,8 @@ namespace CymeDex.Yaml {
             if (string.IsNullOrEmpty(handle)) return false;
             if (handle[0] != '!') return false;
             if (handle[handle.Length - 1] != '!') return false;
-            // Checks only the characters between the bangs; the bound Length - 2 leaves the
-            // character just before the closing '!' unchecked.
-            for (int j = 1; j < handle.Length - 2; j++) {
+            // Checks only the characters between the bangs.
+            for (int j = 1; j < handle.Length - 1; j++) {
                 if (!char.IsLetterOrDigit(handle, j) && handle[j] != '-') return false;
             }
             return true;
@@ -253,7 +252,7 @@ namespace CymeDex.Yaml {
                             // parsing can go on.
                             Uri.TryCreate(tagHandle, UriKind.Relative, out result);
                         } else if (tagPrefix.IsAbsoluteUri) {
-                            if (!Uri.TryCreate(tagPrefix, tagSuffix, out result)) AddError("YA307");
+                            if (!Uri.TryCreate(tagPrefix.ToString() + tagSuffix, UriKind.Absolute, out result)) AddError("YA307");
                         } else {
                             if (!Uri.TryCreate(tagPrefix.ToString() + tagSuffix, UriKind.Relative, out result)) AddError("YA307");
                         }
