@@ -416,7 +416,7 @@ namespace CymeDex.Yaml
                         // unfolded.
                         if (chars[indent_end] != ' ')
                         {
-                            if ((end - start) > width)
+                            if (width > 0 && (end - start) > width)
                             {
                                 writer.Write(chars, start, end - start);
                                 writer.IndentLine(indentSpaces);
@@ -526,7 +526,7 @@ namespace CymeDex.Yaml
             {
                 force_style = Style.DoubleQuoted;
             }
-            else if ((scan & ScanFlags.LeadingWhitespace) != 0)
+            else if ((scan & (ScanFlags.LeadingWhitespace | ScanFlags.TrailingWhitespace)) != 0)
             {
                 force_style = Style.DoubleQuoted;
             }
@@ -636,6 +636,10 @@ namespace CymeDex.Yaml
                 }
 
 
+                // A space or tab that ends the value would be lost from a plain scalar.
+                if (str[end - 1] == ' ' || str[end - 1] == '\t')
+                    scan |= ScanFlags.TrailingWhitespace;
+
                 // Check to indicate that a newline is at the end of the string
                 // for block literal and block folded scalars.
                 int len = end - 1;
@@ -711,9 +715,14 @@ namespace CymeDex.Yaml
                         case ':':
                         case '-':
                         case '?':
-                            // Like the flow test below, an indicator and space in the last two
-                            // positions are not flagged.
-                            if (i < end - 2 && str[i + 1] == ' ')
+                            // A ':' that ends the value is an indicator too.
+                            if (i < end - 1 && str[i + 1] == ' ' || c == ':' && i == end - 1)
+                                scan |= ScanFlags.BlockIndicators;
+                            break;
+
+                        // A '#' after a space starts a comment.
+                        case '#':
+                            if (i > 0 && str[i - 1] == ' ')
                                 scan |= ScanFlags.BlockIndicators;
                             break;
 
@@ -786,8 +795,7 @@ namespace CymeDex.Yaml
         {
             None,
             /// <summary>
-            /// These values are single bits so that Scan can OR them into one value. 0x1000 is
-            /// unused.
+            /// These values are single bits so that Scan can OR them into one value.
             /// </summary>
             NonPrintable = 0x1,
             IndentedLines = 0x2,
@@ -801,6 +809,7 @@ namespace CymeDex.Yaml
             NoTrailingNewline = 0x200,
             ManyTrailingNewlines = 0x400,
             FlowCollectionIndicators = 0x800,
+            TrailingWhitespace = 0x1000,
             DocumentMarkup = 0x2000,
 
             // The folded strip flag requested by the user, corresponds to the
