@@ -976,9 +976,8 @@ namespace CymeDex.Yaml {
                     ExpectFlow(YamlExpect.FlowMap);
                     return true;
                 case '?':
-                    // Peek has not advanced, so this compares '?' with ' ' and the branch is never
-                    // taken as written.
-                    if (Peek() == ' ') {
+                    // '?' followed by a space is a flow key indicator.
+                    if (Peek(1) == ' ') {
                         Read();
                         Read();
                         SetToken(Token.FlowKeyIndicator);
@@ -1338,7 +1337,7 @@ namespace CymeDex.Yaml {
             // hence the < 0 check.
             if (chValue < 0 || chValue > 0x10FFFF) {
                 AddError("YA107");
-            } else if (Char.IsSurrogate((char)chValue)) {
+            } else if (chValue >= 0xD800 && chValue <= 0xDFFF) {
                 AddError("YA108");
             } else
                 TokenText = Char.ConvertFromUtf32(chValue);
@@ -1412,7 +1411,7 @@ namespace CymeDex.Yaml {
 
         private bool FlowPlainContinue() {
             if (PeekToken("#"))
-                return SetToken(Token.PlainEnd);
+                return PopAndSetToken(Token.PlainEnd);
             if (ScanIndent() || ScanSeperation()) {
                 if(Token == Token.Outdent) SetToken(Token.PlainEnd);
                 return true;

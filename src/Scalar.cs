@@ -39,6 +39,10 @@ namespace CymeDex.Yaml
             // Fetch information about the string such as determined style.
             ScanFlags scan = DetermineStyle(ref force_style, flow, force_width, str, ref favor_style);
 
+            // The chomping the value's trailing line breaks need wins over the one asked for.
+            if ((scan & ScanFlags.Chomp) != 0) keep_nl = Chomping.Chomp;
+            else if ((scan & ScanFlags.Keep) != 0) keep_nl = Chomping.Keep;
+
             // DetermineStyle may replace Default with a concrete style, so after it the switch
             // only sees Plain, the quoted styles, Folded or Literal; Default falls through and
             // writes nothing.
@@ -101,11 +105,10 @@ namespace CymeDex.Yaml
                                 
                         // Check for empty lines.
                         end = i + 1;
-                        // This reads the character after the break, so a break as the last
-                        // character indexes one past the end and throws; value[start] also reads
-                        // the line's first character.
+                        // This reads the line's first character and the one after the break; a
+                        // break at the end of the value has none after it and is not folded.
                         if (  !Char.IsWhiteSpace(value[start]) 
-                            && !Char.IsWhiteSpace(value[end])) 
+                            && end < value.Length && !Char.IsWhiteSpace(value[end])) 
                             writer.WriteLine();
                         indent = true;
                         start = i + 1;
@@ -116,11 +119,12 @@ namespace CymeDex.Yaml
                     case ' ':
                         // This folds only when more than width characters were written since the
                         // last fold and the current line does not start with a space. The space
-                        // itself is dropped because the fold replaces it. With width 10, a space
-                        // at i = 15 with end = 0 folds and sets end to 16.
+                        // itself is dropped because the line break replaces it. With width 10, a
+                        // space at i = 15 with end = 0 folds and sets end to 16.
                         if (width > 0 && value[start] != ' '
                             && (i - end) > width)
                         {
+                            writer.WriteLine();
                             indent = true;
                             end = i + 1;
                         }
@@ -329,9 +333,8 @@ namespace CymeDex.Yaml
                             end++;
                         start = end + 1;
                         writer.WriteLine();
-                        // end is an index inside the loop and never equals chars.Length here, so a
-                        // trailing break still goes down the indenting branch.
-                        if (end == chars.Length)
+                        // At the last break only Keep adds a newline, and no indentation follows.
+                        if (end + 1 == chars.Length)
                         {
                             if (chomping == Chomping.Keep)
                                 writer.WriteLine();

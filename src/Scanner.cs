@@ -22,7 +22,7 @@ namespace CymeDex.Yaml
 
         /// <summary>
         /// Number of characters kept behind the cursor when the buffer slides. The buffer grows to
-        /// 1024 + 8192 = 9216 before each refill.
+        /// 1024 + 8192 = 9216 before each refill, and further while a token is longer than that.
         /// </summary>
         private int _lookaheadSize = 1024;
         private int _bufferSize = 8192;
@@ -202,8 +202,11 @@ namespace CymeDex.Yaml
                 // Grow buffer to retain maxLookahead characters
                 GrowBuffer(_lookaheadSize + _bufferSize);
 
-                // Advance to retain the lookahead characters
-                AdvanceBuffer(Math.Max(0, _position - _lookaheadSize));
+                // Advance to retain the lookahead characters and the current token from its start,
+                // whose text and rolled-back scans still need it; a long token grows the buffer.
+                int distance = Math.Max(0, Math.Min(_position - _lookaheadSize, _tokenStart.Index - _bufferPositionInStream));
+                GrowBuffer(_filledCount - distance + _bufferSize);
+                AdvanceBuffer(distance);
 
                 // read more data
                 ReadSource();
@@ -262,7 +265,8 @@ namespace CymeDex.Yaml
         protected char Peek(int offset)
         {
             var index = _position + offset;
-            return index < _buffer.Length
+            // Past the filled data more input may still come, so that case reads on.
+            return index < _filledCount
                 ? _buffer[index]
                 : index > 0
                     ? ReadMore(offset)
@@ -472,7 +476,8 @@ namespace CymeDex.Yaml
                 ch = Read();
                 c++;
             } while (ch == ' ');
-            Back();
+            // Read stays on a line break, so only another character is stepped back over.
+            if (!IsBreak(ch)) Back();
             // c also counts the character that ended the run, so one is subtracted.
             return c - 1;
         }
@@ -606,8 +611,9 @@ namespace CymeDex.Yaml
 
         protected void FinishWord()
         {
-            while (!IsWhiteSpace(Read())) { }
-            Back();
+            char ch;
+            while (!IsWhiteSpace(ch = Read())) { }
+            if (!IsBreak(ch)) Back();
             EndToken();
         }
 
@@ -618,7 +624,8 @@ namespace CymeDex.Yaml
 
         protected void AdvanceTo(char[] terminators)
         {
-            while (!terminators.Contains(this.Peek()))
+            // Read never crosses a line break, so the line's end stops the loop too.
+            while (!terminators.Contains(this.Peek()) && !IsBreak(this.Peek()))
                 this.Read();
         }
 
@@ -632,7 +639,7 @@ namespace CymeDex.Yaml
                 count++;
             } while (allowable.Contains((char)c) && (count <= maxCount));
 
-            Back();
+            if (!IsBreak((char)c)) Back();
         }
 
         protected int TokenLength

@@ -428,7 +428,8 @@ namespace CymeDex.Yaml {
                     case Token.EndOfStream:
                         emptyNode = false;
                         OnEndSequence();
-                        ConsumeOutdent();
+                        // As for mappings, no Outdent follows the end of the stream.
+                        if (Token != Token.EndOfStream) ConsumeOutdent();
                         return true;
                     case Token.BlockSeqNext:
                         emptyNode = false;

@@ -34,7 +34,7 @@ namespace CymeDex.Yaml
         public const char NBS = (char)0xA0;
         public const char LS = (char)0x2028;
         public const char PS = (char)0x2029;
-        public const char BOM = (char)0xFFFE;
+        public const char BOM = (char)0xFEFF;
         public const char EOS = (char)0xFFFF;
 
         /// <summary>

@@ -129,7 +129,7 @@ namespace CymeDex.Yaml {
 			yamlType("binary", typeof(byte[]), typeof(sbyte[]));
 			yamlType("timestamp", typeof(DateTime));
 			yamlType("seq", typeof(object[]));
-			yamlType("map", typeof(Hashtable[]));
+			yamlType("map", typeof(Hashtable));
 		}
 		private static bool IsBreak(char c) {
 			switch (c) {
@@ -300,8 +300,8 @@ namespace CymeDex.Yaml {
 			// complex key at the parent's indent.
 			var hasComplexKey = _level.wasComplexKey;
 			if (_level.flow)
-				_writer.WriteLine(']');
-			else if (_level.nodeCount == 0) _writer.WriteLine("[]");
+				_writer.Write(']');
+			else if (_level.nodeCount == 0) _writer.Write("[]");
 				PopLevel();
 			if (hasComplexKey) IndentLine();
 		}

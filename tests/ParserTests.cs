@@ -4,6 +4,7 @@ namespace CymeDex.Yaml.Tests
     using System.IO;
     using System.Linq;
     using System.Text;
+    using Microsoft.Scripting;
     using Xunit;
 
     public class ParserTests
@@ -75,6 +76,38 @@ namespace CymeDex.Yaml.Tests
         }
 
         [Fact]
+        public void File_WithLinesLongerThanTheLookahead_IsReadWhole()
+        {
+            var line = new string('x', 2000);
+            WithFile(string.Concat(Enumerable.Repeat("- " + line + "\n", 30)), (path, parser) =>
+                Assert.Equal(Enumerable.Repeat(line, 30), EventLog.Scalars(parser.ParseAll())));
+        }
+
+        /// <summary>A stream that hands out one byte a read, as a pipe or a socket may.</summary>
+        class TrickleStream : MemoryStream
+        {
+            public TrickleStream(string text) : base(Encoding.UTF8.GetBytes(text)) { }
+            public override int Read(byte[] buffer, int offset, int count) { return base.Read(buffer, offset, 1); }
+        }
+
+        class TrickleContent : StreamContentProvider
+        {
+            readonly string _text;
+            public TrickleContent(string text) { _text = text; }
+            public override Stream GetStream() { return new TrickleStream(_text); }
+        }
+
+        [Fact]
+        public void Source_ReadInPieces_LooksAheadPastTheFilledPart()
+        {
+            var parser = new EventLog();
+            parser.SetSource(YamlLanguage.DefaultScriptEngine.CreateScriptSource(
+                new TrickleContent("url: http://x.org\n"), "trickle.yaml", Encoding.UTF8));
+
+            Assert.Equal(new[] { "{", "=? url", "=? http://x.org", "}", "..." }, parser.ParseAll());
+        }
+
+        [Fact]
         public void SyntaxError_InFile_NamesItsPath()
         {
             WithFile("a: [1\n", (path, parser) =>
@@ -87,6 +120,12 @@ namespace CymeDex.Yaml.Tests
             var events = EventLog.Parse("x: &a v\ny: *a \nz: 1\n");
 
             Assert.Equal(new[] { "{", "=? x", "&a", "=? v", "=? y", "*a", "=? z", "=? 1", "}", "..." }, events);
+        }
+
+        [Fact]
+        public void FlowCollection_WithACommentLine()
+        {
+            Assert.Equal(new[] { "[", "=? a", "]", "..." }, EventLog.Parse("[a\n# note\n]\n"));
         }
 
         [Fact]

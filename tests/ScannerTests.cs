@@ -25,5 +25,24 @@ namespace CymeDex.Yaml.Tests
             Assert.Equal("(1,1) - (1,4)", spans["key"]);
             Assert.Equal("(1,11) - (1,12)", spans["b"]);
         }
+
+        /// <summary>A caller's scanner that runs the protected helpers.</summary>
+        class HelperScanner : YamlScanner
+        {
+            public HelperScanner(string text) { SetSource(text); }
+            public HelperScanner Spaces() { ReadSpaces(); return this; }
+            public HelperScanner Word() { FinishWord(); return this; }
+            public HelperScanner Over(char allowable) { AdvanceOver(new[] { allowable }, 10); return this; }
+            public HelperScanner To(char terminator) { AdvanceTo(new[] { terminator }); return this; }
+        }
+
+        [Fact]
+        public void Helpers_StopOnTheLineBreak()
+        {
+            Assert.Equal("ab", new HelperScanner("ab\n").Word().TokenText);
+            Assert.Equal(3, new HelperScanner("  \n").Spaces().CurrentLocation.Column);
+            Assert.Equal(3, new HelperScanner("aa\n").Over('a').CurrentLocation.Column);
+            Assert.Equal(3, new HelperScanner("ab\n").To('#').CurrentLocation.Column);
+        }
     }
 }

@@ -45,6 +45,7 @@ namespace CymeDex.Yaml.Tests
         [InlineData(" leading", "\" leading\"")]
         [InlineData("a: b", "\"a: b\"")]
         [InlineData("multi\nline\n", "|+\n  multi\n  line")]
+        [InlineData("multi\nline", "|-\n  multi\n  line")]
         [InlineData("it's", "it's")]
         [InlineData("back\\slash", "back\\slash")]
         [InlineData("tab\tin", "\"tab\\tin\"")]
@@ -59,7 +60,8 @@ namespace CymeDex.Yaml.Tests
         }
 
         /// <summary>
-        /// A caller's surrogate, found through a selector chained on the writer's own.
+        /// A caller's surrogate, found through a selector chained on the writer's own: a Version is
+        /// written as a scalar, a string array as a flow sequence.
         /// </summary>
         class VersionSurrogate : YamlSurrogate, ISurrogateSelector
         {
@@ -69,7 +71,16 @@ namespace CymeDex.Yaml.Tests
             public override void GetObjectData(object obj, SerializationInfo info, StreamingContext context)
             {
                 State = context.State;
-                context.YamlWriter().WriteScalar(obj.ToString(), GetUri(obj.GetType()));
+                var writer = context.YamlWriter();
+                var items = obj as string[];
+                if (items == null)
+                {
+                    writer.WriteScalar(obj.ToString(), GetUri(obj.GetType()));
+                    return;
+                }
+                writer.BeginList(obj, null, true);
+                foreach (var item in items) writer.WriteItem(item, typeof(object));
+                writer.EndList();
             }
 
             public override object SetObjectData(object obj, SerializationInfo info, StreamingContext context, ISurrogateSelector selector)
@@ -83,7 +94,7 @@ namespace CymeDex.Yaml.Tests
             public ISerializationSurrogate GetSurrogate(Type type, StreamingContext context, out ISurrogateSelector selector)
             {
                 selector = this;
-                return type == typeof(Version) ? this : null;
+                return type == typeof(Version) || type == typeof(string[]) ? this : null;
             }
         }
 
@@ -99,6 +110,18 @@ namespace CymeDex.Yaml.Tests
 
             Assert.Equal(StreamingContextStates.File, surrogate.State);
             Assert.Contains("=tag:example.com,2024:System.Version 1.2", EventLog.Parse(yaml));
+        }
+
+        [Fact]
+        public void Write_FlowListAsKey_ReadsBackAsTheKey()
+        {
+            var text = new StringWriter();
+            var writer = new YamlTextWriter(text);
+            writer.SurrogateSelector.ChainSelector(new VersionSurrogate());
+
+            var yaml = Write(new OrderedDictionary { { new[] { "a", "b" }, "v" }, { "z", "end" } }, writer, text);
+
+            Assert.Equal(new[] { "a", "b", "v", "z", "end" }, EventLog.Scalars(EventLog.Parse(yaml)));
         }
     }
 }
