@@ -177,7 +177,7 @@ namespace CymeDex.Yaml {
         /// Leading spaces or tabs are emitted as a token of their own, and then a comment or line
         /// break is tried.
         /// </summary>
-        private bool ScanSeperation() {
+        private bool ScanSeparation() {
             if (ReadSpacesAndTabs() > 0) {
                 EndToken();
                 BeginScan();
@@ -363,7 +363,7 @@ namespace CymeDex.Yaml {
         }
 
         private bool NothingContinue() {
-            if (ScanIndent() || ScanSeperation() || ScanCommentOrBreak()) return true;
+            if (ScanIndent() || ScanSeparation() || ScanCommentOrBreak()) return true;
             ReadLine();
             AddError("YA116");
             return SetToken(Token.Unexpected);
@@ -592,14 +592,14 @@ namespace CymeDex.Yaml {
         private bool BlockNodeBegin() {
             Expect(YamlExpect.BlockNode);
 
-            if (ScanSeperation())
+            if (ScanSeparation())
                 return true;
             return BlockNodeContinue();
         }
 
         private bool BlockNodeContinue() {
 
-            if (ScanIndent() || ScanSeperation() || ScanCommentOrBreak()) return true;
+            if (ScanIndent() || ScanSeparation() || ScanCommentOrBreak()) return true;
             char ch = Peek();
             switch (ch) {
                 case '\0':
@@ -779,7 +779,7 @@ namespace CymeDex.Yaml {
         }
 
         private bool ListContinue() {
-            if (ScanIndent() || ScanSeperation() || ScanCommentOrBreak())
+            if (ScanIndent() || ScanSeparation() || ScanCommentOrBreak())
                 return true;
 
             // Only a '-' at the sequence's own column continues it (Column is 1-based, hence the
@@ -813,12 +813,12 @@ namespace CymeDex.Yaml {
             if (ScanIndent()) return true;
             // After an Outdent, leading separation is not consumed here, so the column checks see
             // the raw position.
-            if (_lastToken != Token.Outdent && ScanSeperation()) return true;
+            if (_lastToken != Token.Outdent && ScanSeparation()) return true;
 
             switch (Peek()) {
                 // A space still present means the line is indented more than this mapping allows.
                 case ' ':
-                    ScanSeperation();
+                    ScanSeparation();
                     return SetToken(Token.InconsistentIndent);
                 case '?':
                     Read();
@@ -954,7 +954,7 @@ namespace CymeDex.Yaml {
         }
 
         private bool CommonNodeContinue() {
-            if (ScanIndent() || ScanSeperation() || ScanCommentOrBreak()) return true;
+            if (ScanIndent() || ScanSeparation() || ScanCommentOrBreak()) return true;
             if (ScanProperty()) return true;
 
             switch (Peek()) {
@@ -1010,7 +1010,7 @@ namespace CymeDex.Yaml {
                 return true;
             }
 
-            if (ScanSeperation()) return true;
+            if (ScanSeparation()) return true;
 
             switch (Peek()) {
                 case ']':
@@ -1054,7 +1054,7 @@ namespace CymeDex.Yaml {
             if(PeekToken("#"))
                 return PopAndSetToken(Token.PlainEnd);
 
-            if (ScanIndent() || ScanSeperation()) {
+            if (ScanIndent() || ScanSeparation()) {
                 if(Token == Token.Outdent) SetToken(Token.PlainEnd);
                 return true;
             }
@@ -1102,7 +1102,7 @@ namespace CymeDex.Yaml {
             // Separation is consumed only at the start of a continuation line. Interior spaces
             // belong to the text.
             if (_lastToken == Token.IndentSpaces || CurrentIndent == 0)
-                if (ScanSeperation()) return true;
+                if (ScanSeparation()) return true;
 
             char ch = Read();
             switch (ch) {
@@ -1212,7 +1212,7 @@ namespace CymeDex.Yaml {
                 return true;
 
             if (_lastToken == Token.IndentSpaces || CurrentIndent == 0)
-                if (ScanSeperation()) return true;
+                if (ScanSeparation()) return true;
             
             while (true) {
                 char ch = Peek();
@@ -1412,7 +1412,7 @@ namespace CymeDex.Yaml {
         private bool FlowPlainContinue() {
             if (PeekToken("#"))
                 return PopAndSetToken(Token.PlainEnd);
-            if (ScanIndent() || ScanSeperation()) {
+            if (ScanIndent() || ScanSeparation()) {
                 if(Token == Token.Outdent) SetToken(Token.PlainEnd);
                 return true;
             }

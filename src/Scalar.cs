@@ -18,7 +18,7 @@ namespace CymeDex.Yaml
         /// <param name="flow"></param>
         /// <param name="indent"></param>
         internal static void EmitScalar(
-            YamlTextWriter _parent, 
+            YamlTextWriter yamlWriter, 
             Style force_style,
             int force_width, 
             Chomping keep_nl,
@@ -26,7 +26,7 @@ namespace CymeDex.Yaml
             bool flow, 
             int indent)
         {
-            TextWriter writer = _parent._writer;
+            TextWriter writer = yamlWriter._writer;
 
             // Literal is the style a plain scalar with line breaks or block indicators falls back
             // to in DetermineStyle.

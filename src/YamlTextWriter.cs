@@ -26,7 +26,7 @@ namespace CymeDex.Yaml {
 				mode = status;
 			}
 		}
-		internal const string DefaultLoalPrefix = "t:";
+		internal const string DefaultLocalPrefix = "t:";
 		[CLSCompliant(false)]
 		protected const ushort maxObjectCount = 100;
 
@@ -52,7 +52,7 @@ namespace CymeDex.Yaml {
 
 			_namespaces = new Dictionary<string, string>();
 			_namespaces.Add("tag:yaml.org,2002:", "!!");
-			_namespaces.Add(DefaultLoalPrefix, "!");
+			_namespaces.Add(DefaultLocalPrefix, "!");
 			_writer = writer;
 			// The root level sits one indent step left of column 0, so the first collection pushed
 			// at _level.spaces + IndentSize starts at column 0. With IndentSize 2, the root is -2
@@ -116,20 +116,20 @@ namespace CymeDex.Yaml {
 			case LevelMode.Stream: break;
 			}
 		}
-		private void yamlType(string s, params Type[] types) {
+		private void AddPredefinedTag(string s, params Type[] types) {
 			string tag = "tag:yaml.org,2002:" + s;
 			foreach (Type t in types) _predefinedTags.Add(t, tag);
 		}
 		private void InitializeTags () {
 			_predefinedTags = new Dictionary<Type, string>();
-			yamlType("str", Globals.TypeOfString);
-			yamlType("bool", typeof(bool));
-			yamlType("float", typeof(float), typeof(double));
-			yamlType("int", typeof(Int16), typeof(Int32), typeof(Int64), typeof(UInt16), typeof(UInt32), typeof(UInt64), typeof(SByte), typeof(Byte));
-			yamlType("binary", typeof(byte[]), typeof(sbyte[]));
-			yamlType("timestamp", typeof(DateTime));
-			yamlType("seq", typeof(object[]));
-			yamlType("map", typeof(Hashtable));
+			AddPredefinedTag("str", Globals.TypeOfString);
+			AddPredefinedTag("bool", typeof(bool));
+			AddPredefinedTag("float", typeof(float), typeof(double));
+			AddPredefinedTag("int", typeof(Int16), typeof(Int32), typeof(Int64), typeof(UInt16), typeof(UInt32), typeof(UInt64), typeof(SByte), typeof(Byte));
+			AddPredefinedTag("binary", typeof(byte[]), typeof(sbyte[]));
+			AddPredefinedTag("timestamp", typeof(DateTime));
+			AddPredefinedTag("seq", typeof(object[]));
+			AddPredefinedTag("map", typeof(Hashtable));
 		}
 		private static bool IsBreak(char c) {
 			switch (c) {
@@ -182,11 +182,11 @@ namespace CymeDex.Yaml {
 				WriteScalar(obj, "tag:yaml.org,2002:str");
 			} else {
 				Type type = obj.GetType();
-				CymeDex.Yaml.Serialization.YamlSurrogate selector;
-				if (!_surrogates.TryGetValue(type, out selector)) {
+				CymeDex.Yaml.Serialization.YamlSurrogate surrogate;
+				if (!_surrogates.TryGetValue(type, out surrogate)) {
 					throw new ArgumentException(String.Format("No Surrogate for type {0}", type.FullName));
 				}
-				selector.GetObjectData(obj, null, _streamingContext);
+				surrogate.GetObjectData(obj, null, _streamingContext);
 			}
 
 			if (_parent == null) _writer.WriteLine();

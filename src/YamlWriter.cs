@@ -25,9 +25,9 @@ namespace CymeDex.Yaml {
 		protected Dictionary<Type, YamlSurrogate> _surrogates = new Dictionary<Type, YamlSurrogate>();
 		protected StreamingContext _streamingContext;
 
-		private ISurrogateSelector _surrigateSelector = new CymeDex.Yaml.Serialization.YamlSurrogateSelector();
+		private ISurrogateSelector _surrogateSelector = new CymeDex.Yaml.Serialization.YamlSurrogateSelector();
 		public ISurrogateSelector SurrogateSelector {
-			get { return _surrigateSelector; }
+			get { return _surrogateSelector; }
 		}
 		public bool AnchorStrings = false;
 
