@@ -18,7 +18,7 @@ namespace CymeDex.Yaml {
     ///      Offset: The current scanner position in the current text buffer
     ///      CurrentIndent: The Column position of the current scanner position in the current text buffer.
     /// </summary>
-    [global::System.CLSCompliant(false)]
+    [CLSCompliant(false)]
     public abstract class AbstractYamlScanner : Scanner {
         // Debugging
         public static readonly TraceSwitch TraceTokens = new TraceSwitch("YamlScanner.TraceTokens", "Trace YAML scanner raw tokens", "Warning");

@@ -446,7 +446,6 @@ namespace CymeDex.Yaml
         {
             char[] chars = value.ToCharArray();
 
-            int indent_end = 0;
             int start = 0;
             int end = 0;
 

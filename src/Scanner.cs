@@ -631,15 +631,16 @@ namespace CymeDex.Yaml
 
         protected void AdvanceOver(char[] allowable, int maxCount)
         {
-            int c, count = 0;
+            char c;
+            int count = 0;
 
             do
             {
                 c = Read();
                 count++;
-            } while (allowable.Contains((char)c) && (count <= maxCount));
+            } while (allowable.Contains(c) && (count <= maxCount));
 
-            if (!IsBreak((char)c)) Back();
+            if (!IsBreak(c)) Back();
         }
 
         protected int TokenLength

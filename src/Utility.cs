@@ -130,7 +130,7 @@ namespace CymeDex.Yaml
         {
             // Both bounds are inclusive.
             if (value < min || value > max)
-                throw new System.ArgumentOutOfRangeException(name, (object)value, "Argument out of range");
+                throw new ArgumentOutOfRangeException(name, value, "Argument out of range");
         }
 
         public static void ValidateArgumentNotNull(object value, string name) {
@@ -151,13 +151,13 @@ namespace CymeDex.Yaml
             if (format == null) format = id;
             try {
                 var sb = new StringBuilder();
-                sb.AppendFormat(System.Globalization.CultureInfo.InvariantCulture, format, args);
+                sb.AppendFormat(CultureInfo.InvariantCulture, format, args);
                 // The id is always appended, e.g. "... (AB1234)", so messages can be traced to
                 // their id.
-                sb.AppendFormat(System.Globalization.CultureInfo.InvariantCulture, "  ({0})", id);
+                sb.AppendFormat(CultureInfo.InvariantCulture, "  ({0})", id);
                 message = sb.ToString();
-            } catch (System.FormatException fex) {
-                message = String.Format(System.Globalization.CultureInfo.InvariantCulture, "{0} : Error formating message: {1}", id, fex.Message);
+            } catch (FormatException fex) {
+                message = String.Format(CultureInfo.InvariantCulture, "{0} : Error formating message: {1}", id, fex.Message);
             }
             return message;
         }

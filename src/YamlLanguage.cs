@@ -69,8 +69,8 @@ namespace CymeDex.Yaml
             }
         }
 
-        public static readonly System.Uri NonspecificTagUri = new System.Uri("?", System.UriKind.Relative);
-        public static readonly System.Uri NonPlainScalarUri = new System.Uri("!", System.UriKind.Relative);
+        public static readonly Uri NonspecificTagUri = new Uri("?", UriKind.Relative);
+        public static readonly Uri NonPlainScalarUri = new Uri("!", UriKind.Relative);
 
         /// <summary>
         /// Returns a <see cref="SourceUnit"/> representing a Yaml script stored in the specified path.

@@ -64,7 +64,6 @@ namespace CymeDex.Yaml {
             _tagDocumentMap.Add("!!", new Uri("tag:yaml.org,2002:"));
             // Goes through the setter so the same newline validation applies as for callers.
             NormalizedNewLine = "\n";
-            _scanner = scanner;
         }
 
         protected YamlParser(string yamlText) : this(new YamlScanner()) {
@@ -966,8 +965,7 @@ namespace CymeDex.Yaml {
         /// </summary>
         private bool InternalError(string message) {
             AddError("YA100");
-            var errMsg = string.Format(CultureInfo.InvariantCulture, "Internal YamlParser error: {0}", message);
-            throw new InvalidOperationException(errMsg);
+            throw new InvalidOperationException(string.Format(CultureInfo.InvariantCulture, "Internal YamlParser error: {0}", message));
         }
         private bool InternalError() {
             return InternalError("Unexpected state");

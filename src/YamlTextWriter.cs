@@ -44,8 +44,8 @@ namespace CymeDex.Yaml {
 		public bool ExplicitTyping = false;
 		public bool EmitPause = true;
 
-		public YamlTextWriter(TextWriter writer) : this(writer, System.Runtime.Serialization.StreamingContextStates.All) { }
-		public YamlTextWriter(TextWriter writer, System.Runtime.Serialization.StreamingContextStates contextStates) : base(contextStates) {
+		public YamlTextWriter(TextWriter writer) : this(writer, StreamingContextStates.All) { }
+		public YamlTextWriter(TextWriter writer, StreamingContextStates contextStates) : base(contextStates) {
 			Utility.ValidateArgumentNotNull(writer, "writer");
 
 			Settings = new YamlWriterSettings();
@@ -245,8 +245,7 @@ namespace CymeDex.Yaml {
 					// Writes the first item of a nested list on its parent's "- " line. The 2 is
 					// the width of "- ". Parent at 0 and child at 2 give "- - item".
 					if (embeddedIndent >= 0) {
-						var i = 0;
-						for (i = 0; i < embeddedIndent; i++) _writer.Write(' ');
+						for (var i = 0; i < embeddedIndent; i++) _writer.Write(' ');
 						_writer.Write("- ");
 						return;
 					}
@@ -302,7 +301,7 @@ namespace CymeDex.Yaml {
 			if (_level.flow)
 				_writer.Write(']');
 			else if (_level.nodeCount == 0) _writer.Write("[]");
-				PopLevel();
+			PopLevel();
 			if (hasComplexKey) IndentLine();
 		}
 		public override bool BeginMap(object value, string tagUri, bool flowRequested) {
@@ -352,16 +351,15 @@ namespace CymeDex.Yaml {
 			string tag;
 			if (_tags.TryGetValue(uri, out tag)) return tag;
 
-			var stringValue = uri.ToString();
-			Utility.ValidateArgument(stringValue.Length > 1, "Invalid URI Length", "uri");
+			Utility.ValidateArgument(uri.Length > 1, "Invalid URI Length", "uri");
 
 			// The prefix keeps the break character, and the local name is the rest. If ':' is a
 			// break character, "tag:yaml.org,2002:str" gives "tag:yaml.org,2002:" → "!!" and the
 			// tag "!!str ". With no break character, splitTest is -1, the prefix is empty and the
 			// whole URI is the local name.
 			var splitTest = uri.LastIndexOfAny(s_uriBreakCharacters);
-			var prefix = stringValue.Substring(0, splitTest + 1);
-			var localName = stringValue.Substring(splitTest + 1);
+			var prefix = uri.Substring(0, splitTest + 1);
+			var localName = uri.Substring(splitTest + 1);
 			string handle;
 
 			if (!_namespaces.TryGetValue(prefix, out handle)) {

@@ -25,7 +25,7 @@ namespace CymeDex.Yaml {
 		protected Dictionary<Type, YamlSurrogate> _surrogates = new Dictionary<Type, YamlSurrogate>();
 		protected StreamingContext _streamingContext;
 
-		private ISurrogateSelector _surrogateSelector = new CymeDex.Yaml.Serialization.YamlSurrogateSelector();
+		private ISurrogateSelector _surrogateSelector = new YamlSurrogateSelector();
 		public ISurrogateSelector SurrogateSelector {
 			get { return _surrogateSelector; }
 		}

@@ -25,7 +25,7 @@ namespace CymeDex.Yaml.Serialization
 
         private DictionarySurrogate() { }
 
-        protected override System.Uri BaseUri
+        protected override Uri BaseUri
         {
             get { return s_baseUri; }
         }
