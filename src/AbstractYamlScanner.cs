@@ -1264,15 +1264,15 @@ namespace CymeDex.Yaml {
                                     case 'r':
                                         return Insert('\r');
                                     case 'e':
-                                        return Insert('\u001B');
+                                        return Insert(Unicode.Escape);
                                     case 'N':
-                                        return Insert('\u0085');
+                                        return Insert(Unicode.NEL);
                                     case '_':
-                                        return Insert('\u00A0');
+                                        return Insert(Unicode.NBS);
                                     case 'L':
-                                        return Insert('\u2028');
+                                        return Insert(Unicode.LS);
                                     case 'P':
-                                        return Insert('\u2029');
+                                        return Insert(Unicode.PS);
                                     case 'x':
                                         return ScanUnicodeHex(2);
 

@@ -215,7 +215,7 @@ namespace CymeDex.Yaml
                     case '\f':
                         writer.Write("\\f");
                         break;
-                    case '\x1b':
+                    case Unicode.Escape:
                         writer.Write("\\e");
                         break;
                     case '\n':

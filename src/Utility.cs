@@ -22,7 +22,7 @@ namespace CymeDex.Yaml
         const Char PS = '\u2029';  // PARAGRAPH SEPARATOR
 
         /// <summary>
-        /// Used by VisibleSpacing; DebugDisplay writes the same character inline.
+        /// Shown for a space by VisibleSpacing and DebugDisplay.
         /// </summary>
         const Char VisibleSpace = '\u2423'; // U+2423 OPEN BOX -- Visible space character
 
@@ -110,7 +110,7 @@ namespace CymeDex.Yaml
                         s.Append(c);
                         break;
                     case SPACE:
-                        s.Append('\u2423'); // U+2423 OPEN BOX -- Visible space character
+                        s.Append(VisibleSpace);
                         break;
                     case TAB:
                         s.Append('\u2192'); // U+2192 RIGHTWARDS ARROW

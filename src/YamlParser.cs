@@ -371,7 +371,7 @@ namespace CymeDex.Yaml {
         /// anchor and tag may come in either order.
         /// </summary>
         private bool ParseProperties() {
-            TagUri = new Uri("?", UriKind.Relative);
+            TagUri = YamlLanguage.NonspecificTagUri;
             switch (Token) {
                 case Token.Anchor:
                     ParseAnchorProperty();
