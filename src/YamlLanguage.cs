@@ -12,7 +12,7 @@ namespace CymeDex.Yaml
     using CymeDex.Yaml.Serialization;
 
     /// <summary>
-    /// <see cref="YamlLanguage"/> provides access the the Yaml language services defined by this package.
+    /// <see cref="YamlLanguage"/> provides access to the Yaml language services defined by this package.
     /// </summary>
     public static class YamlLanguage
     {
