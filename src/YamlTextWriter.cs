@@ -245,7 +245,7 @@ namespace CymeDex.Yaml {
 					// Writes the first item of a nested list on its parent's "- " line. The 2 is
 					// the width of "- ". Parent at 0 and child at 2 give "- - item".
 					if (embeddedIndent >= 0) {
-						for (var i = 0; i < embeddedIndent; i++) _writer.Write(' ');
+						Indent(embeddedIndent);
 						_writer.Write("- ");
 						return;
 					}
